@@ -1313,6 +1313,10 @@ namespace MBus_Utility
         // Additional add meter form be closed
         private void MeterForm_FormClosed(object sender, FormClosedEventArgs e)
         {
+            // The grid is rebuilt from GW_Parameter so that it shows the meter just added.
+            datatable_Meter.Clear();
+            datatable_Meter = GW_Parameter._meter_block_to_datatable().Copy();
+            datagridview_Meter.DataSource = datatable_Meter;
         }
 
         // Additional add meter form be disposed
