@@ -439,9 +439,9 @@ namespace MBus_Utility
                         a[idx++] = dr.drh.dib.dif;
                         if (dr.drh.dib.ndife != 0)
                         {
-                            foreach (byte b in dr.drh.dib.dife)
+                            for (int i = 0; i < dr.drh.dib.ndife; i++)
                             {
-                                a[idx++] = b;
+                                a[idx++] = dr.drh.dib.dife[i];
                             }
                         }
                         // A DIF low nibble of 0xF carries the data length in the header, directly
@@ -453,6 +453,7 @@ namespace MBus_Utility
                         a[idx++] = dr.drh.vib.vif;
                         if (dr.drh.vib.custom_vif != null)
                         {
+                            a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
                             foreach (byte b in dr.drh.vib.custom_vif)
                             {
                                 a[idx++] = b;
@@ -491,9 +492,9 @@ namespace MBus_Utility
                                 a[idx++] = dr.drh.dib.dif;
                                 if (dr.drh.dib.ndife != 0)
                                 {
-                                    foreach (byte b in dr.drh.dib.dife)
+                                    for (int i = 0; i < dr.drh.dib.ndife; i++)
                                     {
-                                        a[idx++] = b;
+                                        a[idx++] = dr.drh.dib.dife[i];
                                     }
                                 }
                                 if ((dr.drh.dib.dif & 0xF) == 0xF)
@@ -503,6 +504,7 @@ namespace MBus_Utility
                                 a[idx++] = dr.drh.vib.vif;
                                 if (dr.drh.vib.custom_vif != null)
                                 {
+                                    a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
                                     foreach (byte b in dr.drh.vib.custom_vif)
                                     {
                                         a[idx++] = b;
@@ -642,9 +644,9 @@ namespace MBus_Utility
                             a[idx++] = dr.drh.dib.dif;
                             if (dr.drh.dib.ndife != 0)
                             {
-                                foreach (byte b in dr.drh.dib.dife)
+                                for (int i = 0; i < dr.drh.dib.ndife; i++)
                                 {
-                                    a[idx++] = b;
+                                    a[idx++] = dr.drh.dib.dife[i];
                                 }
                             }
                             if ((dr.drh.dib.dif & 0xF) == 0xF)
@@ -654,6 +656,7 @@ namespace MBus_Utility
                             a[idx++] = dr.drh.vib.vif;
                             if (dr.drh.vib.custom_vif != null)
                             {
+                                a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
                                 foreach (byte b in dr.drh.vib.custom_vif)
                                 {
                                     a[idx++] = b;
@@ -740,9 +743,9 @@ namespace MBus_Utility
                     a[idx++] = dr.drh.dib.dif;
                     if (dr.drh.dib.ndife != 0)
                     {
-                        foreach (byte b in dr.drh.dib.dife)
+                        for (int i = 0; i < dr.drh.dib.ndife; i++)
                         {
-                            a[idx++] = b;
+                            a[idx++] = dr.drh.dib.dife[i];
                         }
                     }
                     if ((dr.drh.dib.dif & 0xF) == 0xF)
@@ -752,6 +755,7 @@ namespace MBus_Utility
                     a[idx++] = dr.drh.vib.vif;
                     if (dr.drh.vib.custom_vif != null)
                     {
+                        a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
                         foreach (byte b in dr.drh.vib.custom_vif)
                         {
                             a[idx++] = b;
@@ -784,9 +788,9 @@ namespace MBus_Utility
                             a[idx++] = dr.drh.dib.dif;
                             if (dr.drh.dib.ndife != 0)
                             {
-                                foreach (byte b in dr.drh.dib.dife)
+                                for (int i = 0; i < dr.drh.dib.ndife; i++)
                                 {
-                                    a[idx++] = b;
+                                    a[idx++] = dr.drh.dib.dife[i];
                                 }
                             }
                             if ((dr.drh.dib.dif & 0xF) == 0xF)
@@ -796,6 +800,7 @@ namespace MBus_Utility
                             a[idx++] = dr.drh.vib.vif;
                             if (dr.drh.vib.custom_vif != null)
                             {
+                                a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
                                 foreach (byte b in dr.drh.vib.custom_vif)
                                 {
                                     a[idx++] = b;
@@ -1391,14 +1396,17 @@ namespace MBus_Utility
                     }
                     else
                     {
-                        // Closes the previous meter by storing its last block's header length,
-                        // then adds it as a new meter.
-                        temp[idx] = (byte)len;
+                        // Closes the previous meter by storing its last block's header length
+                        // (a CJ/T-188 record has none: its byte 8 is part of the id), then adds
+                        // it as a new meter.
+                        if (temp[0] != 0x02) { temp[idx] = (byte)len; }
                         idx = 8;
                         len_offset = 9;
                         len = 0;
                         this._add_meter_from_eepdata(temp);
-                        temp.Initialize();
+                        // Array.Initialize leaves a byte array as it is, so the record is cleared
+                        // here, or the next meter's record keeps this one's bytes.
+                        Array.Clear(temp, 0, temp.Length);
                     }
                     if (dr[2].ToString() == "EN-13757")
                     {
@@ -1413,7 +1421,7 @@ namespace MBus_Utility
                         }
                         else
                         {
-                            temp[2] = Convert.ToByte(dr[3]);
+                            temp[2] = Convert.ToByte(dr[3].ToString(), 16);
                             // A subcode in use sets bit 4, the same as 0x11 in the record builder.
                             temp[0] += 0x10;
                         }
@@ -1495,7 +1503,7 @@ namespace MBus_Utility
                             }
                         }
                     }
-                    else if ((temp[0] & 0x8F) == 0x81) { temp[(len_offset + len++)] = Convert.ToByte(dr[10]); }
+                    else if ((temp[0] & 0x8F) == 0x81) { temp[(len_offset + len++)] = Convert.ToByte(dr[11].ToString(), 16); }
                     else if (dr[11].ToString() != "")
                     {
                         len++;
@@ -1503,7 +1511,7 @@ namespace MBus_Utility
                     }
                 }                              
             }
-            temp[idx] = (byte)len;
+            if (temp[0] != 0x02) { temp[idx] = (byte)len; }
             this._add_meter_from_eepdata(temp);
             temp.Initialize();
         }
