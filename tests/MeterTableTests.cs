@@ -11,24 +11,6 @@ namespace MBus_Utility.Tests
     // Meter table jobs: add from a reply, delete, save, export and import
     public class MeterTableTests
     {
-        private static readonly string[] Added = {
-            "1|12345678|01|7. Water||Variable|6",
-            "||||10⁻³ m³|Volume|0000",
-            "||||10⁻³ m³|Volume|0002",
-            "|||||Error flags (binary)|0004",
-            "|||||AB|0005",
-            "||02||||4",
-            "||||10⁻³ m³|Volume|0006",
-            "||||10⁻³ m³|Volume|0008",
-            "2|87654321|-|10.Gas Mode 2||Fixed|4",
-            "||||kWh|Counter 1|000A",
-            "||||m³|Counter 2|000C",
-            "3|77665544332211|-|10H. Cold water|||9",
-            "||||m³|Volume|000E",
-            "||||m³|Volume on the settlement date|0010",
-            "||||Time|Time Point|0012",
-            "|||||Status|0016" };
-
         private static Main WithThreeMeters(int port)
         {
             Main m = Ui.Connect(port);
@@ -44,7 +26,7 @@ namespace MBus_Utility.Tests
         {
             Main m = WithThreeMeters(Ui.Serve(new Gateway(0x7838)));
             Assert.Null(m.MeterForm);
-            Assert.Equal(Added, Ui.Grid(m));
+            Assert.Equal(Ui.Added, Ui.Grid(m));
             Ui.Close(m);
         }
 
@@ -121,7 +103,7 @@ namespace MBus_Utility.Tests
             Ui.Close(m);
 
             m = Ui.Connect(port);
-            Assert.Equal(Added, Ui.Grid(m));
+            Assert.Equal(Ui.Added, Ui.Grid(m));
             Ui.Close(m);
         }
 

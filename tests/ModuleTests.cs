@@ -159,14 +159,19 @@ namespace MBus_Utility.Tests
             Ui.Close(m);
         }
 
+        private static TextBox[] NetworkBoxes(Main m)
+        {
+            return new[] { "txt_ModbusTCP_IP", "txt_ModbusTCP_Mask", "txt_ModbusTCP_Gateway", "txt_ModbusTCP_MAC" }
+                .SelectMany(f => Ui.Get<TextBox[]>(m, f)).ToArray();
+        }
+
         [Fact]
         public void Network_settings_are_written_and_factory_mac_fetched()
         {
             int port = Ui.Serve(new Gateway(0x7838));
             Main m = Ui.Connect(port);
             string[] values = { "127", "0", "0", "2", "255", "0", "0", "0", "127", "0", "0", "1", "0A", "0B", "0C", "0D", "0E", "0F" };
-            TextBox[] boxes = new[] { "txt_ModbusTCP_IP", "txt_ModbusTCP_Mask", "txt_ModbusTCP_Gateway", "txt_ModbusTCP_MAC" }
-                .SelectMany(f => Ui.Get<TextBox[]>(m, f)).ToArray();
+            TextBox[] boxes = NetworkBoxes(m);
             for (int i = 0; i < boxes.Length; i++)
             {
                 boxes[i].Text = values[i];
@@ -175,9 +180,7 @@ namespace MBus_Utility.Tests
             Ui.Close(m);
 
             m = Ui.Connect(port);
-            boxes = new[] { "txt_ModbusTCP_IP", "txt_ModbusTCP_Mask", "txt_ModbusTCP_Gateway", "txt_ModbusTCP_MAC" }
-                .SelectMany(f => Ui.Get<TextBox[]>(m, f)).ToArray();
-            Assert.Equal(values, boxes.Select(b => b.Text));
+            Assert.Equal(values, NetworkBoxes(m).Select(b => b.Text));
             Ui.Raise(m, "btn_DefaultMAC_Click");
             Assert.Equal("02 00 00 00 78 38", string.Join(" ", Ui.Get<TextBox[]>(m, "txt_ModbusTCP_MAC").Select(b => b.Text)));
             Ui.Close(m);
@@ -187,27 +190,16 @@ namespace MBus_Utility.Tests
         public void Meters_stored_in_the_module_are_listed()
         {
             Gateway gw = new Gateway(0x7838);
-            gw.Handle(new byte[] { 1, 0x27, 0, 0, 0, 2, 4, 2, 0, 0, 60 }, 11);
+            gw.Handle(new byte[] { 1, 0x27, 0, 0, 0, 2, 4, 3, 0, 0, 60 }, 11);
             byte[] variable = { 0x21, 0x06, 0x01, 0x12, 0x34, 0x56, 0x78, 0x07, 0x0D, 0x04, 0x13, 0x84, 0x10, 0x13, 0x02, 0xFD,
                 0x17, 0x01, 0x7C, 0x02, 0x41, 0x42, 0x02, 0x04, 0x05, 0x04, 0x13, 0x84, 0x10, 0x13 };
+            byte[] fix = { 0x81, 0x04, 0xFF, 0x87, 0x65, 0x43, 0x21, 0x0A, 0x02, 0x85, 0xAC, 0x00 };
             byte[] cn = { 0x02, 0x09, 0x10, 0x77, 0x66, 0x55, 0x44, 0x33, 0x22, 0x11, 0x2C, 0x2C, 0x3D, 0x00 };
             gw.Handle(new byte[] { 1, 0x27, 0, 1, 0, 15, 30 }.Concat(variable).ToArray(), 37);
-            gw.Handle(new byte[] { 1, 0x27, 0, 2, 0, 7, 14 }.Concat(cn).ToArray(), 21);
+            gw.Handle(new byte[] { 1, 0x27, 0, 2, 0, 6, 12 }.Concat(fix).ToArray(), 19);
+            gw.Handle(new byte[] { 1, 0x27, 0, 3, 0, 7, 14 }.Concat(cn).ToArray(), 21);
             Main m = Ui.Connect(Ui.Serve(gw));
-            Assert.Equal(new[] {
-                "1|12345678|01|7. Water||Variable|6",
-                "||||10⁻³ m³|Volume|0000",
-                "||||10⁻³ m³|Volume|0002",
-                "|||||Error flags (binary)|0004",
-                "|||||AB|0005",
-                "||02||||4",
-                "||||10⁻³ m³|Volume|0006",
-                "||||10⁻³ m³|Volume|0008",
-                "2|77665544332211|-|10H. Cold water|||9",
-                "||||m³|Volume|000A",
-                "||||m³|Volume on the settlement date|000C",
-                "||||Time|Time Point|000E",
-                "|||||Status|0012" }, Ui.Grid(m));
+            Assert.Equal(Ui.Added, Ui.Grid(m));
             Assert.Equal("60", m.datatable_Meter.Rows[0][7]);
             Ui.Close(m);
         }

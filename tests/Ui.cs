@@ -111,6 +111,25 @@ namespace MBus_Utility.Tests
         public const string Cn = "68 10 11 22 33 44 55 66 77 81 16 90 1F 00 00 34 12 00 2C 00 12 00 00 2C 00 30 12 14 12 26 20 00 00 F8 16";
         public const string Block = "68 1C 1C 68 08 01 72 78 56 34 12 24 40 01 07 55 00 00 00 04 13 01 00 00 00 84 10 13 02 00 00 00 11 16";
 
+        // The grid after adding them, the last joining the first meter as its block 02
+        public static readonly string[] Added = {
+            "1|12345678|01|7. Water||Variable|6",
+            "||||10⁻³ m³|Volume|0000",
+            "||||10⁻³ m³|Volume|0002",
+            "|||||Error flags (binary)|0004",
+            "|||||AB|0005",
+            "||02||||4",
+            "||||10⁻³ m³|Volume|0006",
+            "||||10⁻³ m³|Volume|0008",
+            "2|87654321|-|10.Gas Mode 2||Fixed|4",
+            "||||kWh|Counter 1|000A",
+            "||||m³|Counter 2|000C",
+            "3|77665544332211|-|10H. Cold water|||9",
+            "||||m³|Volume|000E",
+            "||||m³|Volume on the settlement date|0010",
+            "||||Time|Time Point|0012",
+            "|||||Status|0016" };
+
         public static byte[] Bytes(string hex)
         {
             return hex.Split(' ').Select(h => Convert.ToByte(h, 16)).ToArray();
