@@ -60,6 +60,7 @@ namespace MBus_Utility.Stubs
                 return null;
             }
 
+            int slot = Slot(addr, words);
             switch (req[1])
             {
                 case 0x18:
@@ -67,15 +68,15 @@ namespace MBus_Utility.Stubs
                     {
                         return Reply(req, new byte[] { (byte)(Type >> 8), (byte)Type, 0, 0, Firmware[0], Firmware[1] });
                     }
-                    if (Slot(addr, words) >= 0)
+                    if (slot >= 0)
                     {
-                        return Reply(req, Slots[Slot(addr, words)]);
+                        return Reply(req, Slots[slot]);
                     }
                     break;
                 case 0x24:
-                    if (Slot(addr, words) >= 0)
+                    if (slot >= 0)
                     {
-                        Slots[Slot(addr, words)] = data;
+                        Slots[slot] = data;
                         return Echo(req);
                     }
                     break;
