@@ -569,6 +569,9 @@ namespace MBus_Utility
                 if (Getlen != 7)
                 {
                     MessageBox.Show("Get M-Bus configuration fail!", "Connect module", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    // The window can't be built without every slot, so the application exits as
+                    // after a failed first read.
+                    Application.Exit();
                     return;
                 }
                 else if ((Recbuf[3] == 0xFF && Recbuf[4] == 0xFF && Recbuf[5] == 0xFF && Recbuf[6] == 0xFF) || (Recbuf[4] == 0x00 && Recbuf[5] == 0x00))
@@ -604,6 +607,9 @@ namespace MBus_Utility
                     if (Getlen != 7)
                     {
                         MessageBox.Show("Get COM configuration fail!", "Connect module", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        // The window can't be built without every slot, so the application exits as
+                        // after a failed first read.
+                        Application.Exit();
                         return;
                     }
                     else if ((Recbuf[3] == 0xFF && Recbuf[4] == 0xFF && Recbuf[5] == 0xFF && Recbuf[6] == 0xFF) || (Recbuf[4] == 0x00 && Recbuf[5] == 0x00))
@@ -1115,9 +1121,10 @@ namespace MBus_Utility
                         MessageBox.Show("Read meter configuration fail!", "Get meter setting", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
-                    // A record of type 0x01 whose byte 8 exceeds 55 holds more than the first 64
-                    // bytes, and the remainder is fetched with a second read.
-                    if (((Recbuf[3] == 0x01) && (Recbuf[11] > 55))) // customization data multi-drop
+                    // A record of type 0x01 (whatever its block count in bits 4 to 6) whose byte 8
+                    // exceeds 55 holds more than the first 64 bytes, and the remainder is fetched
+                    // with a second read.
+                    if ((((Recbuf[3] & 0x8F) == 0x01) && (Recbuf[11] > 55))) // customization data multi-drop
                     {
                         Sendlen = 0;
                         Sendbuf[Sendlen++] = 0x01;           // ID
@@ -1170,7 +1177,8 @@ namespace MBus_Utility
             Object[] itemArray = new Object[12];
             DataRow drNew;
 
-            Stream stream = new FileStream(xmlFilePath, FileMode.Open);
+            // The file is read whole and closed at once, so bad XML does not leave it open.
+            Stream stream = new MemoryStream(File.ReadAllBytes(xmlFilePath));
             XmlTextReader xmlReader = new XmlTextReader(stream);
             // No external resolver is used, so references in the file are not fetched.
             xmlReader.XmlResolver = null;
@@ -1599,23 +1607,31 @@ namespace MBus_Utility
                 Sendbuf[Sendlen++] = 0x00;           // Length Hi
                 Sendbuf[Sendlen++] = 0x09;           // Length Lo
                 Sendbuf[Sendlen++] = 18;             // Data length
-                for (i = 0; i < 4; i++)
+                try
                 {
-                    // Convert.ToByte throws on an empty box or on a value above 255, so nothing is
-                    // sent unless all 18 fields parse.
-                    Sendbuf[Sendlen++] = Convert.ToByte(txt_ModbusTCP_IP[i].Text);
+                    for (i = 0; i < 4; i++)
+                    {
+                        // Convert.ToByte throws on an empty box or on a value above 255, so
+                        // nothing is sent unless all 18 fields parse; the catch below says so.
+                        Sendbuf[Sendlen++] = Convert.ToByte(txt_ModbusTCP_IP[i].Text);
+                    }
+                    for (i = 0; i < 4; i++)
+                    {
+                        Sendbuf[Sendlen++] = Convert.ToByte(txt_ModbusTCP_Mask[i].Text);
+                    }
+                    for (i = 0; i < 4; i++)
+                    {
+                        Sendbuf[Sendlen++] = Convert.ToByte(txt_ModbusTCP_Gateway[i].Text);
+                    }
+                    for (i = 0; i < 6; i++)
+                    {
+                        Sendbuf[Sendlen++] = Convert.ToByte(txt_ModbusTCP_MAC[i].Text, 16);
+                    }
                 }
-                for (i = 0; i < 4; i++)
+                catch (Exception)
                 {
-                    Sendbuf[Sendlen++] = Convert.ToByte(txt_ModbusTCP_Mask[i].Text);
-                }
-                for (i = 0; i < 4; i++)
-                {
-                    Sendbuf[Sendlen++] = Convert.ToByte(txt_ModbusTCP_Gateway[i].Text);
-                }
-                for (i = 0; i < 6; i++)
-                {
-                    Sendbuf[Sendlen++] = Convert.ToByte(txt_ModbusTCP_MAC[i].Text, 16);
+                    MessageBox.Show("Enter IP, mask and gateway as 0-255 and the MAC as 00-FF", "IP configure", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
                 }
                 Getlen = SendandReceive(Sendlen, Sendbuf, Recbuf);
                 // Check correct or not according to response data

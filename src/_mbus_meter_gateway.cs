@@ -55,8 +55,10 @@ namespace MBus_Utility
                 size += (byte)(d.drh.dib.ndife + 1);
                 // A DIF low nibble of 0xD makes the record carry one extra variable-type byte.
                 if ((d.drh.dib.dif & 0xF) == 0xD) { size++; }
-                // With DIF 0x1F the record has no VIF part, so nothing is added for it.
+                // With DIF 0x1F the record has no VIF part, only the data length byte that a
+                // DIF low nibble of 0xF stores in the VIF's place.
                 if ((d.drh.dib.dif) != 0x1F) { size += (byte)(d.drh.vib.nvife + 1); }
+                else { size++; }
                 // The extra 1 is for the length byte stored ahead of the custom VIF text.
                 if (d.drh.vib.custom_vif != null) { size += (byte)(d.drh.vib.custom_vif.Length + 1); }
             }
@@ -416,8 +418,9 @@ namespace MBus_Utility
                 if (db.protocol == (UInt16)meter_protocol.eu)
                 {
                     // Bit 4 of byte 0 marks that a subcode is in use; 0xFF means none. Each
-                    // further variable block adds another 0x10 below.
-                    if (db.eu_variable[0].subcode == 0xFF)
+                    // further variable block adds another 0x10 below, so bits 4 to 6 count the
+                    // blocks, the first one too once another follows it.
+                    if (db.eu_variable[0].subcode == 0xFF && db.eu_variable.Count == 1)
                     {
                         a[0] = 0x01;
                     }
@@ -445,12 +448,12 @@ namespace MBus_Utility
                             }
                         }
                         // A DIF low nibble of 0xF carries the data length in the header, directly
-                        // after the DIFEs.
+                        // after the DIFEs and in the VIF's place, as the record reader expects.
                         if ((dr.drh.dib.dif & 0xF) == 0xF)
                         {
                             a[idx++] = (byte)dr.data_len;
                         }
-                        a[idx++] = dr.drh.vib.vif;
+                        else { a[idx++] = dr.drh.vib.vif; }
                         if (dr.drh.vib.custom_vif != null)
                         {
                             a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
@@ -501,7 +504,7 @@ namespace MBus_Utility
                                 {
                                     a[idx++] = (byte)dr.data_len;
                                 }
-                                a[idx++] = dr.drh.vib.vif;
+                                else { a[idx++] = dr.drh.vib.vif; }
                                 if (dr.drh.vib.custom_vif != null)
                                 {
                                     a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
@@ -607,7 +610,7 @@ namespace MBus_Utility
                     {
                         a[idx++] = (byte)dr.data_len;
                     }
-                    a[idx++] = dr.drh.vib.vif;
+                    else { a[idx++] = dr.drh.vib.vif; }
                     if (dr.drh.vib.custom_vif != null)
                     {
                         a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
@@ -653,7 +656,7 @@ namespace MBus_Utility
                             {
                                 a[idx++] = (byte)dr.data_len;
                             }
-                            a[idx++] = dr.drh.vib.vif;
+                            else { a[idx++] = dr.drh.vib.vif; }
                             if (dr.drh.vib.custom_vif != null)
                             {
                                 a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
@@ -722,7 +725,7 @@ namespace MBus_Utility
             byte[] a = new byte[128];
             if (db.protocol == (UInt16)meter_protocol.eu)
             {
-                if (db.eu_variable[0].subcode == 0xFF)
+                if (db.eu_variable[0].subcode == 0xFF && db.eu_variable.Count == 1)
                 {
                     a[0] = 0x01;
                 }
@@ -752,7 +755,7 @@ namespace MBus_Utility
                     {
                         a[idx++] = (byte)dr.data_len;
                     }
-                    a[idx++] = dr.drh.vib.vif;
+                    else { a[idx++] = dr.drh.vib.vif; }
                     if (dr.drh.vib.custom_vif != null)
                     {
                         a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
@@ -797,7 +800,7 @@ namespace MBus_Utility
                             {
                                 a[idx++] = (byte)dr.data_len;
                             }
-                            a[idx++] = dr.drh.vib.vif;
+                            else { a[idx++] = dr.drh.vib.vif; }
                             if (dr.drh.vib.custom_vif != null)
                             {
                                 a[idx++] = (byte)dr.drh.vib.custom_vif.Length;
@@ -1459,6 +1462,8 @@ namespace MBus_Utility
                         // length is stored first, then this block's subcode and word count are
                         // written after its headers.
                         temp[idx] = (byte)len;
+                        // A first block without subcode counts once another block follows it.
+                        if ((temp[0] & 0x70) == 0) { temp[0] += 0x10; }
                         temp[0] += 0x10;
                         temp[(len_offset + len) + 0] = Convert.ToByte(dr[3].ToString(), 16);
                         temp[(len_offset + len) + 1] = Convert.ToByte(dr[9]);

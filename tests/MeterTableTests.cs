@@ -104,6 +104,21 @@ namespace MBus_Utility.Tests
             m = Ui.Connect(port);
             Assert.Equal(Ui.Added, Ui.Grid(m));
             Ui.Close(m);
+
+            // A block joining a meter without subcode, after manufacturer data; a record longer
+            // than 64 bytes with a subcode
+            port = Ui.Serve(new Gateway(0x7838));
+            m = Ui.Connect(port);
+            Ui.AddMeter(m, 0, "", Ui.Manufacturer);
+            Ui.AddMeter(m, 0, "02", Ui.Block);
+            Ui.AddMeter(m, 0, "01", Ui.Long);
+            string[] added = Ui.Grid(m);
+            Ui.Raise(m, "btn_Save_Click");
+            Ui.Close(m);
+
+            m = Ui.Connect(port);
+            Assert.Equal(added, Ui.Grid(m));
+            Ui.Close(m);
         }
 
         [Fact]
@@ -115,13 +130,7 @@ namespace MBus_Utility.Tests
             gw._add_meter_from_mbusdata(meter_protocol.eu, 0x01, Ui.Bytes(Ui.Block));
             gw._add_meter_from_mbusdata(meter_protocol.eu_fix, 0xFF, Ui.Bytes(Ui.Fixed));
             gw._add_meter_from_mbusdata(meter_protocol.cn, 0xFF, Ui.Bytes(Ui.Cn));
-            string file = Path.GetTempFileName();
-            Ui.AnswerMessageBoxes();
-            Main.CDataTableToXml(gw._meter_block_to_datatable(), file);
-
-            _mbus_meter_gateway imported = new _mbus_meter_gateway();
-            imported._datatable_to_eep(Main.CXmlFileToDataTable(file));
-            File.Delete(file);
+            _mbus_meter_gateway imported = ExportAndImport(gw);
             Assert.Equal(30, imported.polling_time);
             Assert.Equal(gw.dblock.Select(d => d.s_meter_id), imported.dblock.Select(d => d.s_meter_id));
             Assert.Equal(new[] { 0x0A, 0x01 }, imported.dblock[0].eu_variable.Select(v => (int)v.subcode));
@@ -129,6 +138,27 @@ namespace MBus_Utility.Tests
             {
                 Assert.Equal(Ui.Hex(gw.eepdata[i].eep_block, 128), Ui.Hex(imported.eepdata[i].eep_block, 128));
             }
+
+            // A meter without subcode, with manufacturer data, that a block joins
+            gw = new _mbus_meter_gateway();
+            gw._add_meter_from_mbusdata(meter_protocol.eu, 0xFF, Ui.Bytes(Ui.Manufacturer));
+            gw._add_meter_from_mbusdata(meter_protocol.eu, 0x02, Ui.Bytes(Ui.Block));
+            imported = ExportAndImport(gw);
+            Assert.Equal(Ui.Hex(gw.eepdata[0].eep_block, 128), Ui.Hex(imported.eepdata[0].eep_block, 128));
+            Assert.Equal(2, imported.dblock[0].eu_variable.Count);
+            Assert.True(gw._meter_block_to_eep());
+            Assert.Equal(Ui.Hex(gw.eepdata[0].eep_block, 128), Ui.Hex(imported.eepdata[0].eep_block, 128));
+        }
+
+        private static _mbus_meter_gateway ExportAndImport(_mbus_meter_gateway gw)
+        {
+            string file = Path.GetTempFileName();
+            Ui.AnswerMessageBoxes();
+            Main.CDataTableToXml(gw._meter_block_to_datatable(), file);
+            _mbus_meter_gateway imported = new _mbus_meter_gateway();
+            imported._datatable_to_eep(Main.CXmlFileToDataTable(file));
+            File.Delete(file);
+            return imported;
         }
     }
 }

@@ -177,6 +177,9 @@ namespace MBus_Utility.Tests
                 boxes[i].Text = values[i];
             }
             Ui.Raise(m, "btn_IPConfig_Click");
+            boxes[0].Text = "256";
+            Ui.Raise(m, "btn_IPConfig_Click");
+            Assert.StartsWith("IP configure: Enter IP", Ui.Messages.Last());
             Ui.Close(m);
 
             m = Ui.Connect(port);

@@ -110,6 +110,10 @@ namespace MBus_Utility.Tests
         public const string Fixed = "68 13 13 68 08 01 73 21 43 65 87 01 00 85 AC 10 00 00 00 20 00 00 00 2E 16";
         public const string Cn = "68 10 11 22 33 44 55 66 77 81 16 90 1F 00 00 34 12 00 2C 00 12 00 00 2C 00 30 12 14 12 26 20 00 00 F8 16";
         public const string Block = "68 1C 1C 68 08 01 72 78 56 34 12 24 40 01 07 55 00 00 00 04 13 01 00 00 00 84 10 13 02 00 00 00 11 16";
+        // Manufacturer data at the end; a first block of 28 records, 56 header bytes
+        public const string Manufacturer = "68 19 19 68 08 01 72 78 56 34 12 24 40 01 07 55 00 00 00 04 13 01 00 00 00 1F 01 02 03 8D 16";
+        public static readonly string Long = "68 B7 B7 68 08 01 72 44 33 22 11 24 40 01 07 55 00 00 00 "
+            + string.Join(" ", Enumerable.Repeat("04 13 01 00 00 00", 28)) + " 86 16";
 
         // The grid after adding them, the last joining the first meter as its block 02
         public static readonly string[] Added = {
