@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using System.IO.Ports;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using System.Threading;
@@ -193,7 +192,7 @@ namespace MBus_Utility
         {
             int Sendlen;
             int Getlen = 0;
-            int iTemp = 0;
+            int Module_Type = 0;
             byte[] Sendbuf = new byte[20];                          // transmit buffer
             byte[] Recbuf = new byte[512];                          // receive buffer
             string[] temp = new string[4];
@@ -253,10 +252,8 @@ namespace MBus_Utility
             }
             metersetting.Text = "Meter";
             // Module type is big-endian: byte 3 is the high byte and byte 4 the low byte.
-            iTemp = Recbuf[3];
-            iTemp = iTemp << 8 & 0xFF00;
-            iTemp = iTemp + Recbuf[4];
-            switch (iTemp)
+            Module_Type = (Recbuf[3] << 8) + Recbuf[4];
+            switch (Module_Type)
             {
                 case 0x7590:
                     moduleinfo.Text = "I-7590";
@@ -387,7 +384,7 @@ namespace MBus_Utility
             #region// Read MAC & COM parameter from module
 
             // Status display window
-            if (iTemp != 0x7838)
+            if (Module_Type != 0x7838)
             {
                 lab_MBus.Text = "M-Bus Baud Rate";
             }
@@ -405,7 +402,7 @@ namespace MBus_Utility
             moduleinfo.Controls.Add(lab_Serial);
 
             group_switch.Text = "Rotary switch mapping table";
-            if (iTemp != 0x7838)
+            if (Module_Type != 0x7838)
             {
                 group_switch.Size = new Size(627, 353);
             }
@@ -502,7 +499,7 @@ namespace MBus_Utility
 
             // The GW-7838 has no separate COM table. Its COM controls are created but hidden, and
             // no COM Set buttons are created for it.
-            if (iTemp != 0x7838)
+            if (Module_Type != 0x7838)
             {
                 txt_Com_Baud[0].Text = "300,8,n,1";
                 txt_Com_Baud[1].Text = "600,8,n,1";
@@ -538,7 +535,7 @@ namespace MBus_Utility
                 btn_MBus_Set[i].Click += new EventHandler(btn_Uart_Set_Click);
                 group_switch.Controls.Add(btn_MBus_Set[i]);
 
-                if (iTemp != 0x7838)
+                if (Module_Type != 0x7838)
                 {
                     btn_Com_Set[i] = new Button();
                     btn_Com_Set[i].Font = Font_Button;
@@ -590,7 +587,7 @@ namespace MBus_Utility
             }
 
             // Modbus RTU
-            if (iTemp != 0x7838)
+            if (Module_Type != 0x7838)
             {
                 // Get rotary parameter(COM)
                 for (int i = 10; i < 16; i++)
@@ -757,7 +754,6 @@ namespace MBus_Utility
                 // boxes. It must run before the grid table is built from GW_Parameter.
                 GetMeterData();                          //To get previous setting of meters
 
-                datatable_Meter = new DataTable();
                 // The grid is bound to a copy, so edits to the grid table do not reach
                 // GW_Parameter until it is rebuilt from it.
                 datatable_Meter = GW_Parameter._meter_block_to_datatable().Copy();
@@ -1138,7 +1134,7 @@ namespace MBus_Utility
                         Sendbuf[Sendlen++] = (byte)(((Recbuf[11] + 1) - 55) / 2);
                         Getlen = SendandReceive(Sendlen, Sendbuf, Recbuf);
                         // Expected length is 3 + 2*registers, for example 3 + 64 = 67.
-                        if (Getlen == ((byte)(Sendbuf[5] * 2 + 3)))
+                        if (Getlen == Sendbuf[5] * 2 + 3)
                         {
                             Array.Copy(Recbuf, 3, data, 64, Sendbuf[5] * 2);
                         }
@@ -1410,8 +1406,7 @@ namespace MBus_Utility
         // Add meter configuration
         private void btn_Add_Click(object sender, EventArgs e)
         {
-            Point p1 = new Point();
-            p1 = new Point(Location.X + 450, Location.Y + 170);
+            Point p1 = new Point(Location.X + 450, Location.Y + 170);
             if (MeterForm == null)
             {
                 MeterForm = new Form_Meter(this);
@@ -1559,8 +1554,7 @@ namespace MBus_Utility
         private void btn_Delete_Click(object sender, EventArgs e)
         {
             SelectToDelete = 255;
-            Point p1 = new Point();
-            p1 = new Point(Location.X + 450, Location.Y + 170);
+            Point p1 = new Point(Location.X + 450, Location.Y + 170);
             if (DeleteForm == null)
             {
                 DeleteForm = new Form_Delete(this);
@@ -1653,10 +1647,10 @@ namespace MBus_Utility
             // The button's TabIndex is the slot key. 0 to 5 are M-Bus switch positions A to F, and
             // 6 to 11 are the COM positions A to F, as assigned in Main_Load. Changing TabIndex
             // changes which register is written.
-            int mapi = ((Button)sender).TabIndex;
+            int slot = ((Button)sender).TabIndex;
             // The caption is the button's state: "Clr" means the slot holds a user value, and
             // "Set" means it is empty.
-            String tag = ((Button)sender).Text;
+            String caption = ((Button)sender).Text;
             int Sendlen = 0;
             int Getlen = 0;
             byte[] Sendbuf = new byte[512];
@@ -1665,18 +1659,18 @@ namespace MBus_Utility
             Sendbuf[Sendlen++] = 0x01;           // ID
             Sendbuf[Sendlen++] = 0x24;           // Function code
             Sendbuf[Sendlen++] = 0x00;           // Address Hi
-            if (mapi < 6)
+            if (slot < 6)
             {
-                // M-Bus slot mapi is at register 0x10 + 2*mapi (0x10 to 0x1A). This is the same
-                // address Main_Load reads for switch position mapi+10, computed there as i*2-4.
-                // Example: mapi 2 gives 0x14, and i=12 gives 24 = 0x14.
-                Sendbuf[Sendlen++] = (Byte)(0x10 + mapi * 2);
+                // M-Bus slot is at register 0x10 + 2*slot (0x10 to 0x1A). This is the same
+                // address Main_Load reads for switch position slot+10, computed there as i*2-4.
+                // Example: slot 2 gives 0x14, and i=12 gives 24 = 0x14.
+                Sendbuf[Sendlen++] = (Byte)(0x10 + slot * 2);
             }
             else
             {
-                // COM slot is at 0x20 + 2*(mapi-6) (0x20 to 0x2A). This matches Main_Load's i*2+12
+                // COM slot is at 0x20 + 2*(slot-6) (0x20 to 0x2A). This matches Main_Load's i*2+12
                 // for i=10..15.
-                Sendbuf[Sendlen++] = (Byte)(0x20 + (mapi - 6) * 2);
+                Sendbuf[Sendlen++] = (Byte)(0x20 + (slot - 6) * 2);
             }
             Sendbuf[Sendlen++] = 0x00;           // Length Hi
             Sendbuf[Sendlen++] = 0x02;           // Length Lo
@@ -1684,7 +1678,7 @@ namespace MBus_Utility
 
             // Clearing writes four 0xFF bytes. Main_Load shows a slot whose four bytes are all
             // 0xFF as "User Defined".
-            if (tag == "Clr")
+            if (caption == "Clr")
             {
                 Sendbuf[Sendlen++] = 0xFF;
                 Sendbuf[Sendlen++] = 0xFF;
@@ -1701,13 +1695,13 @@ namespace MBus_Utility
                 {
                     MessageBox.Show("Clear configuration success", "Clear User-defined Setting", MessageBoxButtons.OK, MessageBoxIcon.None);
 
-                    if (mapi < 6)
+                    if (slot < 6)
                     {
-                        txt_MBus_Baud[(10 + mapi)].Text = "User Defined";
+                        txt_MBus_Baud[(10 + slot)].Text = "User Defined";
                     }
                     else
                     {
-                        txt_Com_Baud[(mapi - 6 + 10)].Text = "User Defined";
+                        txt_Com_Baud[(slot - 6 + 10)].Text = "User Defined";
                     }
                     ((Button)sender).Enabled = true;
                     ((Button)sender).Text = "Set";
@@ -1716,13 +1710,13 @@ namespace MBus_Utility
             else
             {
                 String[] temp;
-                if (mapi < 6)
+                if (slot < 6)
                 {
-                    temp = txt_MBus_Baud[mapi + 10].Text.Split(',');
+                    temp = txt_MBus_Baud[slot + 10].Text.Split(',');
                 }
                 else
                 {
-                    temp = txt_Com_Baud[mapi - 6 + 10].Text.Split(',');
+                    temp = txt_Com_Baud[slot - 6 + 10].Text.Split(',');
                 }
 
                 // The text is split on commas into baud, data bits, parity and stop bits.
@@ -1751,13 +1745,13 @@ namespace MBus_Utility
                     // what the module will use rather than what was typed.
                     Setting_Form.GetDisplayValue(ref temp, FDR, DLM, DLL, LCR);
 
-                    if (mapi < 6)
+                    if (slot < 6)
                     {
-                        txt_MBus_Baud[(10 + mapi)].Text = temp[0] + "," + temp[1] + "," + temp[2] + "," + temp[3];
+                        txt_MBus_Baud[(10 + slot)].Text = temp[0] + "," + temp[1] + "," + temp[2] + "," + temp[3];
                     }
                     else
                     {
-                        txt_Com_Baud[(mapi - 6 + 10)].Text = temp[0] + "," + temp[1] + "," + temp[2] + "," + temp[3];
+                        txt_Com_Baud[(slot - 6 + 10)].Text = temp[0] + "," + temp[1] + "," + temp[2] + "," + temp[3];
                     }
                     ((Button)sender).Enabled = true;
                     ((Button)sender).Text = "Clr";
