@@ -98,11 +98,11 @@ namespace MBus_Utility
                         db._set_meter_id(data, idx, 4);
                         idx += 4;
                         db.meter_type = data[idx++];
-                        int meter_data_len = data[idx++];
-                        byte[] temp = new byte[meter_data_len];
-                        Array.Copy(data, idx, temp, 0, meter_data_len);
-                        idx += meter_data_len;
-                        eu.build_difvif(subcode, meter_data_len, temp, false);
+                        int header_len = data[idx++];
+                        byte[] headers = new byte[header_len];
+                        Array.Copy(data, idx, headers, 0, header_len);
+                        idx += header_len;
+                        eu.build_difvif(subcode, header_len, headers, false);
                         db.eu_variable.Add(eu);
                     }
                     else
@@ -112,11 +112,11 @@ namespace MBus_Utility
                         subcode = data[idx++];
                         // Skips the stored word count.
                         idx++;
-                        int meter_data_len = data[idx++];
-                        byte[] temp = new byte[meter_data_len];
-                        Array.Copy(data, idx, temp, 0, meter_data_len);
-                        idx += meter_data_len;
-                        eu.build_difvif(subcode, meter_data_len, temp, false);
+                        int header_len = data[idx++];
+                        byte[] headers = new byte[header_len];
+                        Array.Copy(data, idx, headers, 0, header_len);
+                        idx += header_len;
+                        eu.build_difvif(subcode, header_len, headers, false);
                         db.eu_variable.Add(eu);
                     }
 
@@ -184,7 +184,6 @@ namespace MBus_Utility
         /// </summary>
         public bool _add_meter_from_mbusdata(meter_protocol ptl, byte subcode, byte[] data)
         {
-            meter_protocol mp = ptl;
             int startidx = 0;
 
             // The frame begins at the first 0x68 start byte. Any bytes in front of it are skipped.
@@ -195,30 +194,30 @@ namespace MBus_Utility
                 startidx++;
             }
 
-            if (mp == meter_protocol.eu)
+            if (ptl == meter_protocol.eu)
             {
                 // A long frame is 0x68, L, L, 0x68, then L bytes, then checksum and stop byte, so
                 // its total size is L + 6. For example, L = 0x1F gives 37 bytes.
-                byte[] temp = new byte[data[startidx + 1] + 6];
-                Array.Copy(data, startidx, temp, 0, temp.Length);
+                byte[] frame = new byte[data[startidx + 1] + 6];
+                Array.Copy(data, startidx, frame, 0, frame.Length);
                 // The wire id bytes at 7 to 10 arrive lowest byte first. They are reversed so the
                 // id reads most significant byte first.
-                byte[] id = new byte[] { temp[10], temp[9], temp[8], temp[7] };
+                byte[] id = new byte[] { frame[10], frame[9], frame[8], frame[7] };
                 if (subcode == 0xFF)
                 {
-                    _data_block db = new _data_block(mp);
+                    _data_block db = new _data_block(ptl);
                     db._set_meter_id(id, 0, 4);
-                    db.meter_type = temp[14];
+                    db.meter_type = frame[14];
                     _eu_variable eu = new _eu_variable();
-                    eu.meter_data = new byte[temp.Length];
-                    Array.Copy(temp, 0, eu.meter_data, 0, temp.Length);
+                    eu.meter_data = new byte[frame.Length];
+                    Array.Copy(frame, 0, eu.meter_data, 0, frame.Length);
                     // The records start at offset 19, after the 4 start bytes and 15 bytes of
                     // control, address, CI and fixed header. That leaves L - 15 bytes of records;
                     // L = 0x1F gives 16.
-                    int temp_len = temp[1] - 15;
-                    byte[] temp2 = new byte[temp_len];
-                    Array.Copy(temp, 19, temp2, 0, temp_len);
-                    eu.build_difvif(subcode, temp_len, temp2, true);
+                    int records_len = frame[1] - 15;
+                    byte[] records = new byte[records_len];
+                    Array.Copy(frame, 19, records, 0, records_len);
+                    eu.build_difvif(subcode, records_len, records, true);
                     db.eu_variable.Add(eu);
                     this.dblock.Add(db);
                     _add_eep_from_meter_block(db);
@@ -232,7 +231,7 @@ namespace MBus_Utility
                     {
                         // Only meters of protocol 1 are matched by id. A fixed-format meter with
                         // the same id never receives the extra block.
-                        if(d.protocol==1)
+                        if(d.protocol==(UInt16)meter_protocol.eu)
                         {
                             if(id[0]==d.meter_id[0] && id[1]==d.meter_id[1] && id[2]==d.meter_id[2] && id[3]==d.meter_id[3])
                             {
@@ -248,12 +247,12 @@ namespace MBus_Utility
                     if(found)
                     {
                         _eu_variable eu = new _eu_variable();
-                        int temp_len = temp[1] - 15;
-                        byte[] temp2 = new byte[temp_len];
-                        Array.Copy(temp, 19, temp2, 0, temp_len);                        
-                        eu.meter_data = new byte[temp.Length];
-                        Array.Copy(temp, 0, eu.meter_data, 0, temp.Length);
-                        eu.build_difvif(subcode, temp_len, temp2, true);
+                        int records_len = frame[1] - 15;
+                        byte[] records = new byte[records_len];
+                        Array.Copy(frame, 19, records, 0, records_len);                        
+                        eu.meter_data = new byte[frame.Length];
+                        Array.Copy(frame, 0, eu.meter_data, 0, frame.Length);
+                        eu.build_difvif(subcode, records_len, records, true);
                         this.dblock[db_index].eu_variable.Add(eu);
                         // Rewrites that meter's existing memory record in place instead of
                         // appending one, so the two lists stay aligned.
@@ -262,16 +261,16 @@ namespace MBus_Utility
                     }
                     else
                     {
-                        _data_block db = new _data_block(mp);
+                        _data_block db = new _data_block(ptl);
                         db._set_meter_id(id, 0, 4);
-                        db.meter_type = temp[14];
+                        db.meter_type = frame[14];
                         _eu_variable eu = new _eu_variable();
-                        eu.meter_data = new byte[temp.Length];
-                        Array.Copy(temp, 0, eu.meter_data, 0, temp.Length);
-                        int temp_len = temp[1] - 15;
-                        byte[] temp2 = new byte[temp_len];
-                        Array.Copy(temp, 19, temp2, 0, temp_len);
-                        eu.build_difvif(subcode, temp_len, temp2, true);
+                        eu.meter_data = new byte[frame.Length];
+                        Array.Copy(frame, 0, eu.meter_data, 0, frame.Length);
+                        int records_len = frame[1] - 15;
+                        byte[] records = new byte[records_len];
+                        Array.Copy(frame, 19, records, 0, records_len);
+                        eu.build_difvif(subcode, records_len, records, true);
                         db.eu_variable.Add(eu);
                         this.dblock.Add(db);
                         _add_eep_from_meter_block(db);
@@ -279,56 +278,56 @@ namespace MBus_Utility
                 }
             }
 
-            else if (mp == meter_protocol.eu_fix)
+            else if (ptl == meter_protocol.eu_fix)
             {
-                byte[] temp = new byte[data[startidx + 1] + 6];
-                Array.Copy(data, startidx, temp, 0, temp.Length);
-                _data_block db = new _data_block(mp);
-                byte[] id = new byte[] { temp[10], temp[9], temp[8], temp[7] };
+                byte[] frame = new byte[data[startidx + 1] + 6];
+                Array.Copy(data, startidx, frame, 0, frame.Length);
+                _data_block db = new _data_block(ptl);
+                byte[] id = new byte[] { frame[10], frame[9], frame[8], frame[7] };
                 db._set_meter_id(id, 0, 4);
                 // The meter type is built from the top two bits of both medium bytes. Bits 7 and 6
                 // of byte 13 become bits 1 and 0, and bits 7 and 6 of byte 14 become bits 3 and 2.
                 // For example, 0x80 and 0x40 give 2 | 4 = 6.
-                db.meter_type = (byte)((temp[13] & 0xC0) >> 6 | (temp[14] & 0xC0) >> 4);
-                db.eu_fix.medium1 = temp[13];
-                db.eu_fix.medium2 = temp[14];
+                db.meter_type = (byte)((frame[13] & 0xC0) >> 6 | (frame[14] & 0xC0) >> 4);
+                db.eu_fix.medium1 = frame[13];
+                db.eu_fix.medium2 = frame[14];
                 // The two 4-byte counters at offsets 15 and 19 are kept back to back, 8 bytes in
                 // all.
                 db.eu_fix.meter_data = new byte[8];
-                Array.Copy(temp, 15, db.eu_fix.meter_data, 0, 4);
-                Array.Copy(temp, 19, db.eu_fix.meter_data, 4, 4);
+                Array.Copy(frame, 15, db.eu_fix.meter_data, 0, 4);
+                Array.Copy(frame, 19, db.eu_fix.meter_data, 4, 4);
 
                 this.dblock.Add(db);
                 _add_eep_from_meter_block(db);
                 
             }
 
-            else if (mp == meter_protocol.cn)
+            else if (ptl == meter_protocol.cn)
             {
-                _data_block db = new _data_block(mp);
+                _data_block db = new _data_block(ptl);
                 // The type byte here is read only to size the frame copy; it is set again from the
                 // copied frame below.
                 db.meter_type = data[startidx + 1];
-                byte[] temp;
+                byte[] frame;
                 if ((db.meter_type >= 16 && db.meter_type <= 25) || (db.meter_type >= 48 && db.meter_type <= 73))
                 {
                     // The short layout frame is 0x23 bytes and the long one is 0x3B bytes. The
                     // data must hold at least that many bytes after the start.
-                    temp = new byte[0x23];
+                    frame = new byte[0x23];
                 }
                 else
                 {
-                    temp = new byte[0x3B];
+                    frame = new byte[0x3B];
                 }
-                Array.Copy(data, startidx, temp, 0, temp.Length);
+                Array.Copy(data, startidx, frame, 0, frame.Length);
 
-                db.cn_fix.meter_data = new byte[temp.Length];
-                Array.Copy(temp, 0, db.cn_fix.meter_data, 0, temp.Length);
-                db.meter_type = temp[1];
+                db.cn_fix.meter_data = new byte[frame.Length];
+                Array.Copy(frame, 0, db.cn_fix.meter_data, 0, frame.Length);
+                db.meter_type = frame[1];
                 db.cn_fix.cn_fix_set_type(db.meter_type);
                 // The 7-byte address at offsets 2 to 8 is reversed to most-significant-first
                 // order, the same order the other protocols use.
-                byte[] id = new byte[] { temp[8], temp[7], temp[6], temp[5], temp[4], temp[3], temp[2] };
+                byte[] id = new byte[] { frame[8], frame[7], frame[6], frame[5], frame[4], frame[3], frame[2] };
                 db._set_meter_id(id, 0, 7);
                 if ((db.meter_type >= 16 && db.meter_type <= 25)|| (db.meter_type >= 48 && db.meter_type <= 73))
                 {                    
@@ -338,8 +337,8 @@ namespace MBus_Utility
                     db.cn_fix.unit = new byte[4];
                     // The unit bytes are taken from fixed offsets inside the frame. The time point
                     // has no unit byte in the frame, so a constant is stored for it.
-                    db.cn_fix.unit[0] = temp[0x12];
-                    db.cn_fix.unit[1] = temp[0x17];
+                    db.cn_fix.unit[0] = frame[0x12];
+                    db.cn_fix.unit[1] = frame[0x17];
                     db.cn_fix.unit[2] = 0x3D;
                     db.cn_fix.unit[3] = 0x00;
                 }
@@ -349,11 +348,11 @@ namespace MBus_Utility
                     // each, the time point at 4, and status at 1.
                     db.cn_fix.word_len = 21;
                     db.cn_fix.unit = new byte[10];
-                    db.cn_fix.unit[0] = temp[0x12];
-                    db.cn_fix.unit[1] = temp[0x17];
-                    db.cn_fix.unit[2] = temp[0x1C];
-                    db.cn_fix.unit[3] = temp[0x21];
-                    db.cn_fix.unit[4] = temp[0x26];
+                    db.cn_fix.unit[0] = frame[0x12];
+                    db.cn_fix.unit[1] = frame[0x17];
+                    db.cn_fix.unit[2] = frame[0x1C];
+                    db.cn_fix.unit[3] = frame[0x21];
+                    db.cn_fix.unit[4] = frame[0x26];
                     db.cn_fix.unit[5] = 0x3F; //Flow temperature
                     db.cn_fix.unit[6] = 0x3F; //Return temperature
                     db.cn_fix.unit[7] = 0x3E; //Operating time
@@ -838,7 +837,7 @@ namespace MBus_Utility
                 a[10] = db.eu_fix.medium2;
 
             }
-            else if (db.protocol == 2)
+            else if (db.protocol == (UInt16)meter_protocol.cn)
             {
                 a[0] = db.protocol;
                 a[1] = (byte)_cal_modbus_words(db.cn_fix);
@@ -855,7 +854,6 @@ namespace MBus_Utility
                 return false;
             }
 
-            this.eepdata[dbidx].eep_block.Initialize();
             // All 128 bytes are copied, so every byte past the new content is overwritten with
             // zero.
             Array.Copy(a, 0, this.eepdata[dbidx].eep_block, 0, a.Length);
@@ -871,11 +869,11 @@ namespace MBus_Utility
         {
             DataTable dt = new DataTable();
             dt.TableName = "meterDT";
-            string ss = "";
-            string nn = "";
-            string mm = "";
-            string ff = "", vv = "", dd = "";
-            string dv = "";
+            string serial = "";
+            string data_hex = "";
+            string subcode = "";
+            string unit = "", value = "", description = "";
+            string dif_vif = "";
             dt.Columns.Add("Folder");
             dt.Columns.Add("Serial");
             dt.Columns.Add("Protocol");
@@ -891,65 +889,65 @@ namespace MBus_Utility
 
             int nmeter = 0;            
             int vaddr = 0;
-            int rr;
+            int block;
 
             foreach (_data_block db in dblock)
             {
-                ss = "";
-                nn = "";
-                mm = "";
-                ff = "";
-                vv = "";
-                dd = "";
-                dv = "";
+                serial = "";
+                data_hex = "";
+                subcode = "";
+                unit = "";
+                value = "";
+                description = "";
+                dif_vif = "";
 
                 nmeter++;
                 // The mask drops the block-count bits, so meters with several variable blocks
                 // still reach their case.
-                UInt16 meter_protocol = (UInt16)(db.protocol & 0x83);
-                switch (meter_protocol)
+                UInt16 protocol = (UInt16)(db.protocol & 0x83);
+                switch (protocol)
                 {
-                    case 0x01:
+                    case (UInt16)meter_protocol.eu:
                         {
-                            ss = db.s_meter_id;
-                            for (rr = 0; rr < db.eu_variable.Count; rr++)
+                            serial = db.s_meter_id;
+                            for (block = 0; block < db.eu_variable.Count; block++)
                             {
-                                if (db.eu_variable[rr].meter_data != null)
+                                if (db.eu_variable[block].meter_data != null)
                                 {
-                                    foreach (byte bb in db.eu_variable[rr].meter_data)
+                                    foreach (byte bb in db.eu_variable[block].meter_data)
                                     {
                                         // The hex dump is not reset between blocks, so each
                                         // block's row shows its own bytes appended to those of the
                                         // earlier blocks.
-                                        nn += bb.ToString("X2");
+                                        data_hex += bb.ToString("X2");
                                     }
                                 }
-                                if (db.eu_variable[rr].subcode == 0xFF)
+                                if (db.eu_variable[block].subcode == 0xFF)
                                 {
-                                    mm = "-";
+                                    subcode = "-";
                                 }
                                 else
                                 {
-                                    mm = db.eu_variable[rr].subcode.ToString("X2");
+                                    subcode = db.eu_variable[block].subcode.ToString("X2");
                                 }
                                 // Only the first block's row carries Folder, Serial, Protocol and
                                 // Medium. The table reader uses a numbered Folder cell to spot the
                                 // start of a new meter.
-                                if (rr == 0)
+                                if (block == 0)
                                 {
                                     dt.Rows.Add(
                                             nmeter.ToString(),//"Folder"
-                                            ss,//"Serial"
+                                            serial,//"Serial"
                                             "EN-13757", //"Protocol"
-                                            mm,//"SubCode"
+                                            subcode,//"SubCode"
                                             eu_variable_mediums.GetString(db.meter_type),//"Medium"
                                             "",//"Value"
                                             "",//"Unit"
                                             polling_time.ToString(),//"Cycle"
                                             "Variable",
-                                            this._cal_modbus_words(db.eu_variable[rr]).ToString(),
+                                            this._cal_modbus_words(db.eu_variable[block]).ToString(),
                                             "",
-                                            nn
+                                            data_hex
                                             );
                                 }
                                 else
@@ -961,40 +959,40 @@ namespace MBus_Utility
                                             "",
                                             "",
                                             "", //"Protocol"
-                                            mm,//"SubCode"
+                                            subcode,//"SubCode"
                                             "",//"Medium"
                                             "",//"Value"
                                             "",//"Unit"
                                             "",//"Cycle"
                                             "",
-                                            this._cal_modbus_words(db.eu_variable[rr]).ToString(),
+                                            this._cal_modbus_words(db.eu_variable[block]).ToString(),
                                             "",
-                                            nn
+                                            data_hex
                                             );
                                 }
 
-                                foreach (_data_record dr in db.eu_variable[rr].dar)
+                                foreach (_data_record dr in db.eu_variable[block].dar)
                                 {
-                                    vv = eu_variable_format.GetString_DIF(dr.drh.dib.dif, dr.drh.dib.variable_type);
+                                    value = eu_variable_format.GetString_DIF(dr.drh.dib.dif, dr.drh.dib.variable_type);
                                     // Manufacturer data records have no VIF to describe, so the
                                     // Value cell shows the data length instead.
                                     if ((dr.drh.dib.dif == 0x0F) || (dr.drh.dib.dif == 0x1F))
                                     {
-                                        vv = vv + " " + dr.data_len;
-                                        ff = "";
-                                        dd = "Manufacturer data";
+                                        value = value + " " + dr.data_len;
+                                        unit = "";
+                                        description = "Manufacturer data";
                                     }
                                     else
                                     {
-                                        ff = eu_variable_format.GetString_VIF(dr.drh.vib.vif, dr.drh.vib.vife);
-                                        dd = eu_variable_format.GetString_Des(dr.drh.vib.vif, dr.drh.vib.vife, dr.drh.vib.custom_vif);
+                                        unit = eu_variable_format.GetString_VIF(dr.drh.vib.vif, dr.drh.vib.vife);
+                                        description = eu_variable_format.GetString_Des(dr.drh.vib.vif, dr.drh.vib.vife, dr.drh.vib.custom_vif);
                                     }
-                                    dv = dr.drh.dib.dif.ToString("X2");
+                                    dif_vif = dr.drh.dib.dif.ToString("X2");
                                     if (dr.drh.dib.ndife != 0)
                                     {
                                         for (int ii = 0; ii < dr.drh.dib.ndife; ii++)
                                         {
-                                            dv = dv + dr.drh.dib.dife[ii].ToString("X2");
+                                            dif_vif = dif_vif + dr.drh.dib.dife[ii].ToString("X2");
                                         }
                                     }
                                     // The DIF_VIF text mirrors the stored header order: DIF,
@@ -1002,28 +1000,28 @@ namespace MBus_Utility
                                     // VIFEs.
                                     if ((dr.drh.dib.dif & 0x0F) == 0x0F)
                                     {
-                                        dv = dv + dr.data_len.ToString("X2");
+                                        dif_vif = dif_vif + dr.data_len.ToString("X2");
                                     }
                                     else
                                     {
-                                        dv = dv + dr.drh.vib.vif.ToString("X2");
+                                        dif_vif = dif_vif + dr.drh.vib.vif.ToString("X2");
                                         // A VIF of 0x7C, with or without the extension bit, has a
                                         // custom VIF. Its bytes are put in double quotes so the
                                         // table reader can insert their length byte again.
                                         if ((dr.drh.vib.vif & 0x7F) == 0x7C)
                                         {
-                                            dv = dv + "\"";
+                                            dif_vif = dif_vif + "\"";
                                             foreach (byte bb in dr.drh.vib.custom_vif)
                                             {
-                                                dv = dv + bb.ToString("X2");
+                                                dif_vif = dif_vif + bb.ToString("X2");
                                             }
-                                            dv = dv + "\"";
+                                            dif_vif = dif_vif + "\"";
                                         }
                                         if (dr.drh.vib.nvife != 0)
                                         {
                                             for (int ii = 0; ii < dr.drh.vib.nvife; ii++)
                                             {
-                                                dv = dv + dr.drh.vib.vife[ii].ToString("X2");
+                                                dif_vif = dif_vif + dr.drh.vib.vife[ii].ToString("X2");
                                             }
                                         }
                                     }
@@ -1034,12 +1032,12 @@ namespace MBus_Utility
                                         "",
                                         "",
                                         "",
-                                        vv,
-                                        ff,
+                                        value,
+                                        unit,
                                         "",
-                                        dd,
+                                        description,
                                         vaddr.ToString("X4"),
-                                        dv,
+                                        dif_vif,
                                         ""
                                         );
                                     // Advances by the record's rounded-up word count, the same
@@ -1050,19 +1048,19 @@ namespace MBus_Utility
 
                         } break;
 
-                    case 0x81:
+                    case (UInt16)meter_protocol.eu_fix:
                         {
-                            ss = db.s_meter_id;
+                            serial = db.s_meter_id;
                             if (db.eu_fix.meter_data != null)
                             {
                                 foreach (byte bb in db.eu_fix.meter_data)
                                 {
-                                    nn += bb.ToString("X2");
+                                    data_hex += bb.ToString("X2");
                                 }
                             }
                             dt.Rows.Add
                                 (nmeter.ToString(), //"Folder"
-                                ss, //"Serial"
+                                serial, //"Serial"
                                 "EN-13757", //"Protocol"
                                 "-",//"SubCode"
                                 eu_fixed_mediums.GetString(db.meter_type),//"Medium"
@@ -1072,9 +1070,9 @@ namespace MBus_Utility
                                 "Fixed",
                                 this._cal_modbus_words(db.eu_fix).ToString(),
                                 "",
-                                nn
+                                data_hex
                                 );
-                            ff = eu_fixed_unit_extensions.GetString((byte)(db.eu_fix.medium1 & 0x3F));
+                            unit = eu_fixed_unit_extensions.GetString((byte)(db.eu_fix.medium1 & 0x3F));
                             dt.Rows.Add
                                 ("",
                                 "",
@@ -1082,7 +1080,7 @@ namespace MBus_Utility
                                 "",
                                 "",
                                 "",
-                                ff,
+                                unit,
                                 "",
                                 "Counter 1",
                                 vaddr.ToString("X4"),
@@ -1093,7 +1091,7 @@ namespace MBus_Utility
                             // 4.
                             vaddr += 2;
 
-                            ff = eu_fixed_unit_extensions.GetString((byte)(db.eu_fix.medium2 & 0x3F));
+                            unit = eu_fixed_unit_extensions.GetString((byte)(db.eu_fix.medium2 & 0x3F));
                             dt.Rows.Add
                                 ("",
                                 "",
@@ -1101,7 +1099,7 @@ namespace MBus_Utility
                                 "",
                                 "",
                                 "",
-                                ff,
+                                unit,
                                 "",
                                 "Counter 2",
                                 vaddr.ToString("X4"),
@@ -1112,18 +1110,18 @@ namespace MBus_Utility
                         }
                         break;
 
-                    case 0x02:
-                        ss = db.s_meter_id;
+                    case (UInt16)meter_protocol.cn:
+                        serial = db.s_meter_id;
                         if (db.cn_fix.meter_data != null)
                         {
                             foreach (byte bb in db.cn_fix.meter_data)
                             {
-                                nn += bb.ToString("X2");
+                                data_hex += bb.ToString("X2");
                             }
                         }
                         dt.Rows.Add
                                 (nmeter.ToString(),
-                                ss,
+                                serial,
                                 "CJ/T-188", //"Protocol"
                                 "-",//"SubCode"
                                 cn_fixed_mediums.GetString(db.meter_type),//"Medium"
@@ -1133,7 +1131,7 @@ namespace MBus_Utility
                                 "",
                                 this._cal_modbus_words(db.cn_fix).ToString(),
                                 "",
-                                nn
+                                data_hex
                                 );
                         // The word count tells the layouts apart: 9 is the short one with 4 unit
                         // bytes, and 21 is the long one with 10.
@@ -1376,7 +1374,7 @@ namespace MBus_Utility
         /// </summary>
         public void _datatable_to_eep(DataTable dt)
         {
-            byte[] temp = new byte[128];
+            byte[] record = new byte[128];
             // idx points at the header-length byte of the current variable block, and len_offset
             // is where that block's header bytes begin. The first block has its length at byte 8
             // and headers from byte 9.
@@ -1402,54 +1400,54 @@ namespace MBus_Utility
                         // Closes the previous meter by storing its last block's header length
                         // (a CJ/T-188 record has none: its byte 8 is part of the id), then adds
                         // it as a new meter.
-                        if (temp[0] != 0x02) { temp[idx] = (byte)len; }
+                        if (record[0] != 0x02) { record[idx] = (byte)len; }
                         idx = 8;
                         len_offset = 9;
                         len = 0;
-                        this._add_meter_from_eepdata(temp);
+                        this._add_meter_from_eepdata(record);
                         // Array.Initialize leaves a byte array as it is, so the record is cleared
                         // here, or the next meter's record keeps this one's bytes.
-                        Array.Clear(temp, 0, temp.Length);
+                        Array.Clear(record, 0, record.Length);
                     }
                     if (dr[2].ToString() == "EN-13757")
                     {
                         if (dr[8].ToString() == "Fixed")
-                        { temp[0] = 0x81; }
+                        { record[0] = 0x81; }
                         else
-                        { temp[0] = 0x01; }
-                        temp[1] = Convert.ToByte(dr[9]);
+                        { record[0] = 0x01; }
+                        record[1] = Convert.ToByte(dr[9]);
                         if ((dr[3].ToString() == "") || (dr[3].ToString() == "-"))
                         {
-                            temp[2] = 0xFF;
+                            record[2] = 0xFF;
                         }
                         else
                         {
-                            temp[2] = Convert.ToByte(dr[3].ToString(), 16);
+                            record[2] = Convert.ToByte(dr[3].ToString(), 16);
                             // A subcode in use sets bit 4, the same as 0x11 in the record builder.
-                            temp[0] += 0x10;
+                            record[0] += 0x10;
                         }
                         for (i = 0; i < 4; i++)
                         {
-                            temp[3 + i] = Convert.ToByte(dr[1].ToString().Substring(2 * i, 2), 16);
+                            record[3 + i] = Convert.ToByte(dr[1].ToString().Substring(2 * i, 2), 16);
                         }
                         // The Medium cell is read up to its first '.' as a decimal type number.
                         string[] s = dr[4].ToString().Split('.');
-                        temp[7] = Convert.ToByte(s[0]);
-                        temp[idx] = 0; len = 0;
+                        record[7] = Convert.ToByte(s[0]);
+                        record[idx] = 0; len = 0;
                     }
                     else if (dr[2].ToString() == "CJ/T-188")
                     {
-                        temp[0] = 0x02;
-                        temp[1] = Convert.ToByte(dr[9]);
+                        record[0] = 0x02;
+                        record[1] = Convert.ToByte(dr[9]);
 
                         string[] s = dr[4].ToString().Split('.');
                         // For this protocol the Medium cell starts with the type as two hex
                         // digits.
-                        temp[2] = Convert.ToByte(s[0].Substring(0, 2),16);
+                        record[2] = Convert.ToByte(s[0].Substring(0, 2),16);
 
                         for (i = 0; i < 7; i++)
                         {
-                            temp[3 + i] = Convert.ToByte(dr[1].ToString().Substring(2 * i, 2), 16);
+                            record[3 + i] = Convert.ToByte(dr[1].ToString().Substring(2 * i, 2), 16);
                         }
                     }
                     mNum++;
@@ -1461,12 +1459,12 @@ namespace MBus_Utility
                         // A non-empty SubCode starts a new variable block. The previous block's
                         // length is stored first, then this block's subcode and word count are
                         // written after its headers.
-                        temp[idx] = (byte)len;
+                        record[idx] = (byte)len;
                         // A first block without subcode counts once another block follows it.
-                        if ((temp[0] & 0x70) == 0) { temp[0] += 0x10; }
-                        temp[0] += 0x10;
-                        temp[(len_offset + len) + 0] = Convert.ToByte(dr[3].ToString(), 16);
-                        temp[(len_offset + len) + 1] = Convert.ToByte(dr[9]);
+                        if ((record[0] & 0x70) == 0) { record[0] += 0x10; }
+                        record[0] += 0x10;
+                        record[(len_offset + len) + 0] = Convert.ToByte(dr[3].ToString(), 16);
+                        record[(len_offset + len) + 1] = Convert.ToByte(dr[9]);
                         // The next length slot sits after the previous headers plus subcode and
                         // word count. For example, with idx 8 and 6 header bytes, the subcode is
                         // at 15, the words at 16, the length slot at 17 and the headers from 18.
@@ -1474,51 +1472,50 @@ namespace MBus_Utility
                         len_offset = idx + 1;
                         len = 0;
                     }
-                    else if ((temp[0] & 0x8F) == 0x01)
+                    else if ((record[0] & 0x8F) == 0x01)
                     {
-                        string temp01 = dr[10].ToString();
-                        string[] data = temp01.Split('"');
-                        if (data.Length > 1)
+                        string dif_vif = dr[10].ToString();
+                        string[] parts = dif_vif.Split('"');
+                        if (parts.Length > 1)
                         {
                             // The quoted custom VIF gets its byte count written in front as two
                             // hex digits. For example, "4142" becomes "02" followed by "4142",
                             // which matches the length byte in the stored layout.
-                            temp01 = data[0] + ((data[1].Length + 1) / 2).ToString("X2") + data[1];
+                            dif_vif = parts[0] + ((parts[1].Length + 1) / 2).ToString("X2") + parts[1];
                         }
-                        for (i = 0; i < temp01.Length; i = i + 2)
+                        for (i = 0; i < dif_vif.Length; i = i + 2)
                         {
-                            temp[(len_offset + len++)] = Convert.ToByte(temp01.Substring(i, 2), 16);
+                            record[(len_offset + len++)] = Convert.ToByte(dif_vif.Substring(i, 2), 16);
                         }
                         // A DIF low nibble of 13 adds the variable-type byte, taken from the
                         // second word of the Value cell.
-                        if ((Convert.ToByte(data[0].Substring(0, 2), 16) & 0xF) == 13)
+                        if ((Convert.ToByte(parts[0].Substring(0, 2), 16) & 0xF) == 13)
                         {
                             string[] ds = dr[5].ToString().Split(' ');
                             if (ds.Length > 1)
                             {
-                                temp[(len_offset + len++)] = Convert.ToByte(ds[1], 10);
+                                record[(len_offset + len++)] = Convert.ToByte(ds[1], 10);
                             }
                         }
-                        else if ((Convert.ToByte(data[0].Substring(0, 2), 16) & 0xF) == 15)
+                        else if ((Convert.ToByte(parts[0].Substring(0, 2), 16) & 0xF) == 15)
                         {
                             string[] ds = dr[5].ToString().Split(' ');
                             if (ds.Length > 1)
                             {
-                                temp[(len_offset + len - 1)] = Convert.ToByte(ds[2], 10);
+                                record[(len_offset + len - 1)] = Convert.ToByte(ds[2], 10);
                             }
                         }
                     }
-                    else if ((temp[0] & 0x8F) == 0x81) { temp[(len_offset + len++)] = Convert.ToByte(dr[11].ToString(), 16); }
+                    else if ((record[0] & 0x8F) == 0x81) { record[(len_offset + len++)] = Convert.ToByte(dr[11].ToString(), 16); }
                     else if (dr[11].ToString() != "")
                     {
                         len++;
-                        temp[(len_offset + len)] = Convert.ToByte(dr[11].ToString(), 16);
+                        record[(len_offset + len)] = Convert.ToByte(dr[11].ToString(), 16);
                     }
                 }                              
             }
-            if (temp[0] != 0x02) { temp[idx] = (byte)len; }
-            this._add_meter_from_eepdata(temp);
-            temp.Initialize();
+            if (record[0] != 0x02) { record[idx] = (byte)len; }
+            this._add_meter_from_eepdata(record);
         }
     }
 
