@@ -26,33 +26,33 @@ namespace MBus_Utility
                 case 0x0: 	/* No data */
                     return 0;
                 case 0x1: 	/* 8 Bit Integer */
-                    return 1 * 1;
+                    return 1;
                 case 0x2: 	/* 16 Bit Integer */
-                    return 1 * 2;
+                    return 2;
                 case 0x3: 	/* 24 Bit Integer */
-                    return 1 * 3;
+                    return 3;
                 case 0x4: 	/* 32 Bit Integer */
-                    return 1 * 4;
+                    return 4;
                 case 0x5: 	/* 32 Bit Real */
-                    return 4 * 1;
+                    return 4;
                 case 0x6: 	/* 48 Bit Integer */
-                    return 1 * 6;
+                    return 6;
                 case 0x7: 	/* 64 Bit Integer */
-                    return 1 * 8;
+                    return 8;
                 case 0x8: 	/* Selection for Readout */
                     return 0;
                 case 0x9: 	/* 2 digit BCD */
-                    return 1 * 1;
+                    return 1;
                 case 0xA: 	/* 4 digit BCD */
-                    return 1 * 2;
+                    return 2;
                 case 0xB: 	/* 6 digit BCD */
-                    return 1 * 3;
+                    return 3;
                 case 0xC: 	/* 8 digit BCD */
-                    return 1 * 4;
+                    return 4;
                 case 0xD: 	/* variable length */
                     return 0;
                 case 0xE: 	/* 12 digit BCD */
-                    return 1 * 6;
+                    return 6;
                 case 0xF: 	/* Special Functions */
                     return 0;
                 default:
@@ -72,7 +72,6 @@ namespace MBus_Utility
             {
                 while (i < _drh_len)
                 {
-                    // 1. get one background data
                     _data_record dr = new _data_record();
                     // DIF
                     dr.drh.dib.dif = _drh_data[i];
@@ -125,9 +124,9 @@ namespace MBus_Utility
                     if ((dr.drh.vib.vif & 0x7f) == 0x7C)
                     {
                         i += 1; /* custom VIF offset */
-                        Int32 _temp_length = (Int32)_drh_data[i];
-                        dr.drh.vib.custom_vif = new byte[_temp_length];
-                        for (Int32 j = 0; j < _temp_length; j++)
+                        Int32 _custom_vif_length = _drh_data[i];
+                        dr.drh.vib.custom_vif = new byte[_custom_vif_length];
+                        for (Int32 j = 0; j < _custom_vif_length; j++)
                         {
                             i += 1;
                             dr.drh.vib.custom_vif[j] = _drh_data[i];
@@ -143,10 +142,10 @@ namespace MBus_Utility
                         while (true)
                         {
                             i += 1;
-                            byte _temp = _drh_data[i];
-                            dr.drh.vib.vife[dr.drh.vib.nvife] = _temp;
+                            byte _vife = _drh_data[i];
+                            dr.drh.vib.vife[dr.drh.vib.nvife] = _vife;
                             dr.drh.vib.nvife++;
-                            if (((_temp & 0x80) == 0) || (dr.drh.vib.nvife >= 10))
+                            if (((_vife & 0x80) == 0) || (dr.drh.vib.nvife >= 10))
                                 break;
                         }
                     }

@@ -22,8 +22,7 @@ namespace MBus_Utility
                 // LVAR up to 0xBF is a character count, so 0x05 gives "Var 5 ASCII".
                 if (vdif <= 0xBF)
                 {
-                    int _ia = vdif;
-                    _str = "Var " + _ia.ToString() + " ASCII";
+                    _str = "Var " + vdif.ToString() + " ASCII";
                 }
                 else if (vdif >= 0xC0 && vdif <= 0xCF)
                 {
