@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MBus_Utility.Tests
 {
-    // Meter table jobs: add from a reply, delete, save, export and import
+    // Meter table: add from a reply, delete, save, export and import
     public class MeterTableTests
     {
         private static Main WithThreeMeters(int port)

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MBus_Utility.Tests
 {
-    // Jobs that go through the module: connect, slot tables, parameters, stored meters
+    // Through the module: connect, slot tables, parameters, stored meters
     public class ModuleTests
     {
         [Fact]

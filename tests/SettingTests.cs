@@ -2,7 +2,7 @@ using Xunit;
 
 namespace MBus_Utility.Tests
 {
-    // Slot text to UART registers and back (Setting, used by jobs 3 and 4)
+    // Slot text to UART registers and back (Setting, used by the slot tables)
     public class SettingTests
     {
         [Fact]

@@ -105,7 +105,7 @@ namespace MBus_Utility.Tests
             Raise(m.MeterForm, "btn_Add_Click");
         }
 
-        // The replies of the Form_Meter issue
+        // Meter replies as typed into Form_Meter
         public const string Variable = "68 27 27 68 08 01 72 78 56 34 12 24 40 01 07 55 00 00 00 04 13 01 00 00 00 84 10 13 02 00 00 00 02 FD 17 00 00 01 7C 02 41 42 05 2E 16";
         public const string Fixed = "68 13 13 68 08 01 73 21 43 65 87 01 00 85 AC 10 00 00 00 20 00 00 00 2E 16";
         public const string Cn = "68 10 11 22 33 44 55 66 77 81 16 90 1F 00 00 34 12 00 2C 00 12 00 00 2C 00 30 12 14 12 26 20 00 00 F8 16";

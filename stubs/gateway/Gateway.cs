@@ -1,6 +1,6 @@
 // Stand-in for the M-Bus-to-Modbus gateway module, a device these machines lack. It is not the
-// module's firmware: it answers the requests that src/Main.cs sends (../shared/JOBS.md) from what
-// it holds in memory, so that the program's own code runs on it.
+// module's firmware: it answers the requests that src/Main.cs sends from what it holds in memory,
+// so that the program's own code runs on it.
 // Usage: mono Gateway.exe 7838|7828|7590 --tcp PORT    Modbus TCP on 127.0.0.1:PORT
 //        mono Gateway.exe 7838|7828|7590 --rtu         Modbus RTU on standard input and output
 using System;
