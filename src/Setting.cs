@@ -13,18 +13,18 @@ namespace MBus_Utility
         private const string Parity_Select = "oe10"; // LCR bits 5:4 = 0 odd, 1 even, 2 forced 1, 3 forced 0
 
         // Text to register values; false (after a message) when the text is no valid format
-        public bool GetUARTParameter(string[] temp, ref byte FDR, ref byte DLM, ref byte DLL, ref byte LCR)
+        public bool GetUARTParameter(string[] fields, ref byte FDR, ref byte DLM, ref byte DLL, ref byte LCR)
         {
             int baud = 0, databits = 0, stopbits = 0, parity = -1;
             double best = double.MaxValue;
 
-            if (temp.Length == 4 && temp[2].Trim().Length == 1)
+            if (fields.Length == 4 && fields[2].Trim().Length == 1)
             {
-                parity = (Parity_Select + "n").IndexOf(temp[2].Trim().ToLower());
+                parity = (Parity_Select + "n").IndexOf(fields[2].Trim().ToLower());
             }
-            if (parity >= 0 && int.TryParse(temp[0], out baud) && baud > 0 &&
-                int.TryParse(temp[1], out databits) && databits >= 5 && databits <= 8 &&
-                int.TryParse(temp[3], out stopbits) && stopbits >= 1 && stopbits <= 2)
+            if (parity >= 0 && int.TryParse(fields[0], out baud) && baud > 0 &&
+                int.TryParse(fields[1], out databits) && databits >= 5 && databits <= 8 &&
+                int.TryParse(fields[3], out stopbits) && stopbits >= 1 && stopbits <= 2)
             {
                 // The divisor and fraction that give the rate nearest the one asked for
                 for (int mul = 1; mul < 16; mul++)
@@ -66,14 +66,14 @@ namespace MBus_Utility
         }
 
         // Register values to the four strings baud, data bits, parity and stop bits
-        public void GetDisplayValue(ref string[] temp, byte FDR, byte DLM, byte DLL, byte LCR)
+        public void GetDisplayValue(ref string[] fields, byte FDR, byte DLM, byte DLL, byte LCR)
         {
             double baud = PCLK / (16 * ((DLM << 8) | DLL) * (1 + (double)(FDR & 0x0F) / (FDR >> 4)));
-            temp = new string[4];
-            temp[0] = Math.Round(baud).ToString();
-            temp[1] = ((LCR & 0x03) + 5).ToString();
-            temp[2] = (LCR & 0x08) == 0 ? "n" : Parity_Select.Substring((LCR >> 4) & 0x03, 1);
-            temp[3] = (LCR & 0x04) == 0 ? "1" : "2";
+            fields = new string[4];
+            fields[0] = Math.Round(baud).ToString();
+            fields[1] = ((LCR & 0x03) + 5).ToString();
+            fields[2] = (LCR & 0x08) == 0 ? "n" : Parity_Select.Substring((LCR >> 4) & 0x03, 1);
+            fields[3] = (LCR & 0x04) == 0 ? "1" : "2";
         }
     }
 }
